@@ -47,7 +47,7 @@ namespace Uncover
 			float max = AbsoluteMaxViewSpan;
 			World world = GameManager.Instance != null ? GameManager.Instance.World : null;
 			Vector3i worldMin = default, worldMax = default;
-			if (world != null && world.GetWorldExtent(ref worldMin, ref worldMax))
+			if (world != null && world.GetWorldExtent(out worldMin, out worldMax))
 			{
 				// A 5% margin beyond the world's extent.
 				float worldSpan = Mathf.Max(worldMax.x - worldMin.x, worldMax.z - worldMin.z);

@@ -104,7 +104,7 @@ namespace Uncover
         private void CaptureWorldExtent(World _world)
         {
             Vector3i min = default(Vector3i), max = default(Vector3i);
-            if (_world != null && _world.GetWorldExtent(ref min, ref max))
+            if (_world != null && _world.GetWorldExtent(out min, out max))
             {
                 _worldCX0 = World.toChunkXZ(min.x);
                 _worldCZ0 = World.toChunkXZ(min.z);

@@ -134,7 +134,7 @@ namespace Uncover
             Vector3 p = _player.GetPosition();
             World w = GameManager.Instance != null ? GameManager.Instance.World : null;
             Vector3i min = default, max = default;
-            if (w == null || !w.GetWorldExtent(ref min, ref max))
+            if (w == null || !w.GetWorldExtent(out min, out max))
                 return new Vector2(p.x, p.z);
 
             float halfView = MinimapSettings.ViewSpan * 0.5f;
