@@ -29,6 +29,7 @@ namespace Uncover
             ModEvents.PlayerSpawnedInWorld.RegisterHandler(UncoverRemoteJobs.OnPlayerSpawned);
 
             UncoverHud.EnsureCreated();
+            UncoverMapButton.EnsureCreated();
             MinimapSettings.Load();
             MinimapWidget.EnsureCreated();
             MinimapSettingsDialog.EnsureCreated();
