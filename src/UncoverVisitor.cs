@@ -130,8 +130,8 @@ namespace Uncover
                 if (chunk == null) { i++; continue; }
                 _pending.RemoveAt(i);
                 visits++;
-                ChunksDone++;
-                OnVisitChunk?.Invoke(chunk, ChunksDone, TotalChunks, SessionElapsed);
+                // Handlers get the count before this chunk: 0 for the first chunk of a fresh run.
+                OnVisitChunk?.Invoke(chunk, ChunksDone++, TotalChunks, SessionElapsed);
             }
             if (!IsRunning || _pending.Count > 0)
                 return;
