@@ -323,7 +323,6 @@ namespace Uncover
                 case UncoverRemoteState.Resyncing:
                     // -1 is passed as the ETA where none is shown (resync, pause).
                     EnsureHud("Receiving Map", _state);
-                    UncoverHud.SetPaused(false);
                     if (_total > 0)
                         UncoverHud.SetProgress(_done, _total, -1f);
                     break;
