@@ -207,7 +207,8 @@ namespace Uncover
             lock (_sync)
             {
                 // Cleared and pulsed under the lock so a waiting worker wakes, sees _workerAlive
-                // false and exits. A render in progress drops its result at commit.
+                // false (or, once Allocate has set it again, a pixel array not its own) and exits.
+                // A render in progress drops its result at commit.
                 _workerAlive = false;
                 _jobQueued = false;
                 Monitor.PulseAll(_sync);
@@ -292,9 +293,9 @@ namespace Uncover
                 // No timeout: enqueue and shutdown both pulse the worker awake.
                 lock (_sync)
                 {
-                    while (_workerAlive && !_jobQueued)
+                    while (_workerAlive && target == _pixels && !_jobQueued)
                         Monitor.Wait(_sync);
-                    if (!_workerAlive)
+                    if (!_workerAlive || target != _pixels)
                         break;
                     job = _queuedJob;
                     _jobQueued = false;
@@ -361,7 +362,7 @@ namespace Uncover
             lock (_sync)
             {
                 // A stopped worker leaves the pixel array untouched.
-                if (!_workerAlive)
+                if (!_workerAlive || _target != _pixels)
                     return;
                 // A newer full render is already queued: let it commit instead.
                 if (_jobQueued && _queuedJob.full)
@@ -409,7 +410,7 @@ namespace Uncover
             {
                 // A full refresh may have moved the window while we rendered;
                 // don't patch pixels it already re-coloured.
-                if (!_workerAlive || _originX != originX || _originZ != originZ)
+                if (!_workerAlive || _target != _pixels || _originX != originX || _originZ != originZ)
                     return;
                 for (int row = 0; row < texelHeight; row++)
                 {

@@ -131,7 +131,7 @@ public static class Program
                     break;
                 case "waypoint": _game.AddMapMarker(EnumMapObjectType.Waypoint, new Vector3(F(w[1]), 0f, F(w[2])), "ui_game_symbol_waypoint"); break;
                 case "die": if (player != null) player.Health = 0f; break;
-                case "screen": Console.WriteLine(GuiSystem.DescribeLastFrame()); break;
+                case "screen": Console.WriteLine(GuiSystem.DescribeLastFrame() + _game.DescribeHud()); break;
                 default: _game.ExecuteConsole(_line); break;
             }
         }

@@ -125,13 +125,13 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style)
         {
             if (IsRepaint)
-                GuiSystem.Record(DrawKind.Label, position, text, color * contentColor * style.normal.textColor, null, 0, false);
+                GuiSystem.Record(DrawKind.Label, position, text, color * contentColor * style.normal.textColor, null, 0, false)?.FontSize = style.EffectiveFontSize;
         }
 
         public static void DrawTexture(Rect position, Texture image)
         {
             if (IsRepaint && image != null)
-                GuiSystem.Record(DrawKind.Texture, position, null, color, image.name, 0, false);
+                GuiSystem.Record(DrawKind.Texture, position, null, color, image.name, 0, false)?.Texture = image;
         }
 
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTexture(position, image);
@@ -247,6 +247,9 @@ namespace UnityEngine
         public string TextureName;
         public string ControlName;
         public bool Focused;
+        // Labels: the style's font size. Textures: the texture drawn.
+        public int FontSize;
+        public Texture Texture;
 
         public override string ToString()
         {
@@ -257,7 +260,18 @@ namespace UnityEngine
                 Kind, Owner, Mathf.RoundToInt(Rect.x), Mathf.RoundToInt(Rect.y), Mathf.RoundToInt(Rect.width),
                 Mathf.RoundToInt(Rect.height), what, Color.a);
             if (ControlName != null) line += "  name=" + ControlName;
+            if (Kind == DrawKind.Label) line += "  size=" + FontSize;
+            if (Texture is Texture2D t) line += DescribePixels(t.GetPixels32());
             return Focused ? line + "  [focused]" : line;
+        }
+
+        // How much of a texture is covered, and its colour at the centre (what a player sees of it).
+        private static string DescribePixels(Color32[] _px)
+        {
+            int covered = _px.Count(p => p.a > 0);
+            Color32 c = _px[_px.Length / 2 + (int)Math.Sqrt(_px.Length) / 2];
+            return string.Format(CultureInfo.InvariantCulture, "  covered={0:0}% centre=#{1:X2}{2:X2}{3:X2}{4:X2}",
+                100.0 * covered / _px.Length, c.r, c.g, c.b, c.a);
         }
     }
 
@@ -395,14 +409,14 @@ namespace UnityEngine
             return new Vector2(v.x, v.y);
         }
 
-        internal static void Record(DrawKind kind, Rect r, string text, Color color, string texture, int id, bool focused)
+        internal static DrawRecord Record(DrawKind kind, Rect r, string text, Color color, string texture, int id, bool focused)
         {
-            if (s_Frame == null || s_Handler == null) return;
+            if (s_Frame == null || s_Handler == null) return null;
             Vector2 a = GuiToScreen(new Vector2(r.xMin, r.yMin)), b = GuiToScreen(new Vector2(r.xMax, r.yMin));
             Vector2 c = GuiToScreen(new Vector2(r.xMin, r.yMax)), d = GuiToScreen(new Vector2(r.xMax, r.yMax));
             Rect screen = Rect.MinMaxRect(Math.Min(Math.Min(a.x, b.x), Math.Min(c.x, d.x)), Math.Min(Math.Min(a.y, b.y), Math.Min(c.y, d.y)),
                                           Math.Max(Math.Max(a.x, b.x), Math.Max(c.x, d.x)), Math.Max(Math.Max(a.y, b.y), Math.Max(c.y, d.y)));
-            s_Frame.Add(new DrawRecord
+            var record = new DrawRecord
             {
                 Kind = kind,
                 Owner = s_Handler.Name ?? s_Handler.Owner?.ToString(),
@@ -412,7 +426,9 @@ namespace UnityEngine
                 TextureName = texture,
                 ControlName = id != 0 && Names.TryGetValue(id, out string n) ? n : null,
                 Focused = focused,
-            });
+            };
+            s_Frame.Add(record);
+            return record;
         }
     }
 }

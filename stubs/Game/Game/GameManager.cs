@@ -176,16 +176,34 @@ public class GameManager
     public void ToggleMap()
     {
         GUIWindowManager wm = UI.windowManager;
+        // The HUD compass closes while the map window is open.
         if (wm.IsWindowOpen("map"))
         {
             wm.Close("map");
             MapArea.Cleanup();
+            wm.Open("compass");
         }
         else
         {
             wm.Open("map");
+            wm.Close("compass");
             MapArea.Open(Player);
         }
+    }
+
+    // The native HUD as `screen` shows it: the compass strip, its clock and marker updates, and the
+    // positions of the HUD windows.
+    public string DescribeHud()
+    {
+        if (UI == null)
+            return "";
+        bool compass = UI.windowManager.IsWindowOpen("compass");
+        var sb = new StringBuilder();
+        sb.Append($"HUD compass {(compass && XUiC_CompassWindow.ShowCompass ? "shown" : "hidden")}, clock {(compass && Compass.clockShown ? "shown" : "hidden")}, ");
+        sb.Append($"nav object updates {Compass.navObjectUpdates}, marker updates {Compass.markerUpdates}\n");
+        foreach (XUiController w in UI.xui.Windows.Values)
+            sb.Append($"HUD window {w.Id} at {w.ViewComponent.Position}\n");
+        return sb.ToString();
     }
 
     public void ScrollMap(float _delta)
@@ -311,6 +329,9 @@ public class GameManager
         Object.Destroy(Connections.gameObject);
         if (Player != null)
             Object.Destroy(Player.playerCamera.gameObject);
+        if (UI != null)
+            foreach (XUiController w in UI.xui.Windows.Values)
+                Object.Destroy(w.ViewComponent.UiTransform);
         LocalPlayerUI.Primary = null;
         World = null;
         Log.Out("Game quit");

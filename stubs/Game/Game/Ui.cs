@@ -238,9 +238,10 @@ public class XUiC_CompassWindow : XUiController
     {
         updateNavObjects();
         updateMarkers();
-        string v = "";
-        if (GetBindingValueInternal(ref v, "showtimecompass"))
-            clockShown = v == "True";
+        // The clock sits in the strip, or on its own while the strip is hidden.
+        string v = "", w = "";
+        if (GetBindingValueInternal(ref v, "showtimecompass") && GetBindingValueInternal(ref w, "showtimenocompass"))
+            clockShown = v == "True" || w == "True";
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
