@@ -58,17 +58,24 @@ namespace Uncover.Tests
                 GameManager.Instance.Quit();
         }
 
+        // Each frame also gives the game's and the mod's worker threads a moment, as a real frame does.
         public static void Frames(int _count)
         {
             for (int i = 0; i < _count; i++)
-                Engine.RunFrame(1f / 30f);
+                Frame();
+        }
+
+        private static void Frame()
+        {
+            Engine.RunFrame(1f / 30f);
+            System.Threading.Thread.Sleep(1);
         }
 
         // Runs frames until the condition holds, failing after the limit.
         public static void FramesUntil(Func<bool> _done, int _limit = 3000)
         {
             for (int i = 0; i < _limit && !_done(); i++)
-                Engine.RunFrame(1f / 30f);
+                Frame();
             Assert.True(_done(), "condition not reached in " + _limit + " frames");
         }
 
