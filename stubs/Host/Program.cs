@@ -10,8 +10,8 @@ using UnityEngine;
 public static class Program
 {
     private const string Usage =
-        "options: --world SIZE --seed N --save DIR --user DIR --mods DIR --server PORT | --client PORT --name NAME\n" +
-        "words: key NAME | use primary|secondary | map | scroll DELTA [shift] | click X Y | drag X1 Y1 X2 Y2 | type TEXT |\n" +
+        "options: --world SIZE --seed N --save DIR --user DIR --mods DIR --static-map --server PORT | --client PORT --name NAME\n" +
+        "words: key NAME | use primary|secondary | map | scroll DELTA [shift] | pad ZOOM | click X Y | drag X1 Y1 X2 Y2 | type TEXT |\n" +
         "       move DX DZ | turn DEGREES | waypoint X Z | die | wait SECONDS | screen | quit | any console line";
 
     private static readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
@@ -41,6 +41,7 @@ public static class Program
                 case "--server": o.Mode = GameMode.Server; o.Port = int.Parse(next); i++; break;
                 case "--client": o.Mode = GameMode.Client; o.Port = int.Parse(next); i++; break;
                 case "--name": o.PlayerName = next; i++; break;
+                case "--static-map": o.StaticMap = true; break;
                 default: Console.WriteLine(Usage); return 2;
             }
         }
@@ -108,6 +109,7 @@ public static class Program
                     _game.ScrollMap(F(w[1]));
                     Input.HoldKey(KeyCode.LeftShift, false);
                     break;
+                case "pad": if (_game.MapArea != null) _game.MapArea.gamepadZoom = F(w[1]); break;
                 case "click":
                     Mouse(EventType.MouseDown, F(w[1]), F(w[2]));
                     Mouse(EventType.MouseUp, F(w[1]), F(w[2]));
@@ -131,7 +133,12 @@ public static class Program
                     break;
                 case "waypoint": _game.AddMapMarker(EnumMapObjectType.Waypoint, new Vector3(F(w[1]), 0f, F(w[2])), "ui_game_symbol_waypoint"); break;
                 case "die": if (player != null) player.Health = 0f; break;
-                case "screen": Console.WriteLine(GuiSystem.DescribeLastFrame() + _game.DescribeHud()); break;
+                case "screen":
+                    Console.WriteLine(GuiSystem.DescribeLastFrame() + _game.DescribeHud());
+                    XUiC_MapArea m = _game.MapArea;
+                    if (m != null && _game.UI.windowManager.IsWindowOpen("map"))
+                        Console.WriteLine(FormattableString.Invariant($"Map       zoom {m.zoomScale:0.00}  texture {m.xuiTexture.Texture?.name}  centre {m.mapMiddlePosPixel.x:0},{m.mapMiddlePosPixel.y:0}  scale {m.mapScale:0.000}  pos {m.mapPos.x:0.000},{m.mapPos.y:0.000}"));
+                    break;
                 default: _game.ExecuteConsole(_line); break;
             }
         }

@@ -25,6 +25,8 @@ public class GameOptions
     public int Port;
     public string PlayerName = "player";
     public string HeldItem = "uncoverMapKit";
+    // The world ships a static preview map, which the map window can show.
+    public bool StaticMap;
 }
 
 public class GameManager
@@ -123,7 +125,7 @@ public class GameManager
         ThreadManager.AddSingleTask(db.LoadAsync, new IMapChunkDatabase.DirectoryPlayerId(GameIO.GetPlayerDataLocalDir(), id));
         World.Players.Add(player);
         LocalPlayerUI.Primary = new LocalPlayerUI { entityPlayer = player, xui = new XUi() };
-        MapArea = new XUiC_MapArea { Id = "mapArea" };
+        MapArea = new XUiC_MapArea { Id = "mapArea", showStaticData = Options.StaticMap };
         Compass = new XUiC_CompassWindow { Id = "compass" };
         if (Options.Mode == GameMode.Client)
             Connections.ServerLink.SendText(NetLink.Kind.Spawned, id);

@@ -44,6 +44,8 @@ public class MapChunkDatabaseByRegion : IMapChunkDatabase
 
     public readonly object m_regionsLock = new object();
     public readonly Dictionary<Vector2i, RegionData> m_regions = new Dictionary<Vector2i, RegionData>();
+    // Counts added chunks, so the map window knows when to redraw.
+    public volatile int Revision;
 
     public void Add(int _chunkX, int _chunkZ, ushort[] _colors)
     {
@@ -54,6 +56,7 @@ public class MapChunkDatabaseByRegion : IMapChunkDatabase
                 m_regions[pos] = region = new RegionData();
             region.m_regionData[_chunkZ & 31][_chunkX & 31] = (ushort[])_colors.Clone();
             region.m_dirty = true;
+            Revision++;
         }
     }
 

@@ -119,13 +119,15 @@ public class XUiC_MapArea : XUiController
     public float gamepadZoom;
     public int mapTextureOriginX, mapTextureOriginZ;
     public int fullMapUpdates;
+    private int drawnRevision;
+    private float nextFullUpdate;
 
     public void Open(EntityPlayerLocal _player)
     {
         localPlayer = _player;
         mapTexture = new Texture2D(MapTextureSize, MapTextureSize) { name = "mapTexture" };
         xuiTexture.Texture = mapTexture;
-        if (showStaticData)
+        if (showStaticData && staticWorldTexture == null)
             BuildStaticMap(GameManager.Instance.World);
         Vector3 p = _player.GetPosition();
         mapMiddlePosPixel = new Vector2(p.x, p.z);
@@ -140,10 +142,17 @@ public class XUiC_MapArea : XUiController
         staticMapLeft = min.x; staticMapRight = max.x; staticMapBottom = min.z; staticMapTop = max.z;
         staticWorldWidth = max.x - min.x + 1;
         staticWorldTexture = new Color32[staticWorldWidth * (max.z - min.z + 1)];
-        for (int z = min.z; z <= max.z; z++)
-        for (int x = min.x; x <= max.x; x++)
-            staticWorldTexture[(z - min.z) * staticWorldWidth + x - min.x] =
-                Utils.FromColor5To32(new Chunk(_world, World.toChunkXZ(x), World.toChunkXZ(z)).GetMapColors()[(z & 15) * 16 + (x & 15)]);
+        for (int cz = World.toChunkXZ(min.z); cz <= World.toChunkXZ(max.z); cz++)
+        for (int cx = World.toChunkXZ(min.x); cx <= World.toChunkXZ(max.x); cx++)
+        {
+            ushort[] colors = new Chunk(_world, cx, cz).GetMapColors();
+            for (int i = 0; i < 256; i++)
+            {
+                int x = cx * 16 + (i & 15), z = cz * 16 + (i >> 4);
+                if (x >= min.x && x <= max.x && z >= min.z && z <= max.z)
+                    staticWorldTexture[(z - min.z) * staticWorldWidth + x - min.x] = Utils.FromColor5To32(colors[i]);
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -153,10 +162,15 @@ public class XUiC_MapArea : XUiController
         if (gamepadZoom != 0f)
             targetZoomScale = Mathf.Clamp(targetZoomScale + gamepadZoom * _dt * 4f, 0.7f, 6.15f);
         if (zoomScale != targetZoomScale)
-        {
             zoomScale = Mathf.MoveTowards(zoomScale, targetZoomScale, Mathf.Max(0.5f, Mathf.Abs(targetZoomScale - zoomScale)) * _dt * 10f);
-            positionMap();
+        // New map data redraws the chunk map, at most once a second.
+        if (localPlayer?.ChunkObserver?.mapDatabase is MapChunkDatabaseByRegion db && db.Revision != drawnRevision
+            && Time.unscaledTime >= nextFullUpdate)
+        {
+            nextFullUpdate = Time.unscaledTime + 1f;
+            updateFullMap();
         }
+        positionMap();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -196,6 +210,7 @@ public class XUiC_MapArea : XUiController
         mapTextureOriginX = (World.toChunkXZ(Mathf.FloorToInt(mapMiddlePosPixel.x)) - MapTextureSize / 32) * 16;
         mapTextureOriginZ = (World.toChunkXZ(Mathf.FloorToInt(mapMiddlePosPixel.y)) - MapTextureSize / 32) * 16;
         IMapChunkDatabase db = localPlayer?.ChunkObserver?.mapDatabase;
+        drawnRevision = (db as MapChunkDatabaseByRegion)?.Revision ?? 0;
         var px = new Color32[MapTextureSize * MapTextureSize];
         for (int cz = 0; cz < MapTextureSize / 16; cz++)
         for (int cx = 0; cx < MapTextureSize / 16; cx++)
