@@ -95,14 +95,6 @@ namespace UnityEngine
             }
             return c;
         }
-
-        public T GetComponent<T>() where T : Component
-        {
-            foreach (Component c in components)
-                if (c is T t && !t.destroyed)
-                    return t;
-            return null;
-        }
     }
 
     public class Camera : Behaviour { }
@@ -113,7 +105,6 @@ namespace UnityEngine
         public static float deltaTime;
         public static float unscaledTime;
         public static float unscaledDeltaTime;
-        public static int frameCount;
     }
 
     public static class Screen
@@ -189,7 +180,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private Color32[] _pixels;
-        public int applyCount;
 
         public Texture2D(int _width, int _height, TextureFormat _format = TextureFormat.RGBA32, bool _mipChain = false)
         {
@@ -202,7 +192,7 @@ namespace UnityEngine
         public void SetPixel(int _x, int _y, Color _color) => _pixels[_y * width + _x] = _color;
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public Color32 GetPixel32(int _x, int _y) => _pixels[_y * width + _x];
-        public void Apply(bool _updateMipmaps = true) => applyCount++;
+        public void Apply(bool _updateMipmaps = true) { }
     }
 
     // The frame loop: every Update, then OnGUI for each queued input event and for Repaint.
@@ -249,7 +239,6 @@ namespace UnityEngine
                 events = new List<Event>(Queued);
                 Queued.Clear();
             }
-            Time.frameCount++;
             Time.deltaTime = Time.unscaledDeltaTime = _deltaSeconds;
             Time.time += _deltaSeconds;
             Time.unscaledTime += _deltaSeconds;
@@ -284,14 +273,5 @@ namespace UnityEngine
 
         // Game systems that run once a frame after the behaviours (chunk display, networking).
         public static event Action FrameHooks;
-
-        public static T[] FindObjectsOfType<T>() where T : MonoBehaviour
-        {
-            var found = new List<T>();
-            foreach (MonoBehaviour mb in Behaviours)
-                if (mb is T t && !mb.destroyed)
-                    found.Add(t);
-            return found.ToArray();
-        }
     }
 }

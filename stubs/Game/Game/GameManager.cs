@@ -270,7 +270,6 @@ public class GameManager
                     Log.Out($"Player '{text}' connected");
                     break;
                 case NetLink.Kind.Spawned:
-                    _link.Client.loginDone = true;
                     var spawned = new ModEvents.SPlayerSpawnedInWorldData { ClientInfo = _link.Client, EntityId = _link.Client.entityId };
                     ModEvents.PlayerSpawnedInWorld.Invoke(ref spawned);
                     break;

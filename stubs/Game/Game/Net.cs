@@ -128,7 +128,6 @@ public class ClientInfo
     public int entityId;
     public string playerName;
     public PlatformUserIdentifier InternalId;
-    public bool loginDone;
     // Where this client's packages go: its connection, or whatever a test hands in.
     public Action<byte[]> Send;
 
@@ -148,8 +147,6 @@ public class ConnectionManager : SingletonMonoBehaviour<ConnectionManager>
     public readonly List<ClientInfo> Clients = new List<ClientInfo>();
     public NetLink ServerLink;
 
-    public bool IsClient => !IsServer;
-
     public void SendToServer(NetPackage _package, bool _flush = false)
     {
         if (IsServer)
@@ -161,8 +158,6 @@ public class ConnectionManager : SingletonMonoBehaviour<ConnectionManager>
         }
         ServerLink?.SendFrame(NetLink.Kind.Package, _package.ToBytes());
     }
-
-    public ClientInfo ClientById(int _entityId) => Clients.FirstOrDefault(c => c.entityId == _entityId);
 }
 
 // One TCP connection: frames of [length][kind][payload]; received frames wait in a queue for the

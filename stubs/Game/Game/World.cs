@@ -155,9 +155,7 @@ public class ChunkCluster
     public ChunkCluster(World _w) { _world = _w; }
 
     public Chunk GetChunkSync(long _key) => _chunks.TryGetValue(_key, out Chunk c) ? c : null;
-    public bool ContainsChunkSync(long _key) => _chunks.ContainsKey(_key);
     internal void Add(Chunk _c) => _chunks[_c.Key] = _c;
-    public int Count => _chunks.Count;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnChunkDisplayed(long _key, bool _isDisplayed) => DisplayedKeys.Add(_key);
@@ -180,7 +178,6 @@ public class ChunkManager
     private readonly Queue<Chunk> _toDisplay = new Queue<Chunk>();
     private readonly HashSet<long> _displayQueued = new HashSet<long>();
     private readonly GameObject _root = new GameObject("Chunks");
-    public int GeneratedCount;
 
     public ChunkManager(World _w) { _world = _w; }
 
@@ -213,7 +210,6 @@ public class ChunkManager
                 {
                     c = new Chunk(_world, ocx + dx, ocz + dz);
                     _world.ChunkCache.Add(c);
-                    GeneratedCount++;
                     budget--;
                 }
                 if (o.display && !c.displayed && _displayQueued.Add(key))
