@@ -227,8 +227,8 @@ namespace Audio
 {
     public static class Manager
     {
-        public static readonly List<string> Played = new List<string>();
-        public static void PlayInsidePlayerHead(string _sound, int _entityId = -1, float _delay = 0f, bool _isLooping = false, bool _isUnique = false) => Played.Add(_sound);
+        // No sound device here: the sound is not played.
+        public static void PlayInsidePlayerHead(string _sound, int _entityId = -1, float _delay = 0f, bool _isLooping = false, bool _isUnique = false) { }
     }
 }
 
