@@ -239,7 +239,7 @@ namespace Uncover
             GUI.DrawTexture(new Rect(r.xMax - t, r.y, t, r.height), tex);
         }
 
-        private static Texture2D Solid(Color c)
+        internal static Texture2D Solid(Color c)
         {
             // Each channel is truncated to 0-255 (alpha 0.86 becomes 219). Colours closer than
             // 1/255 share whichever texture was made first.

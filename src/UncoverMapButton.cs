@@ -12,7 +12,6 @@ namespace Uncover
         private const float BaseButtonHeight = 32f;
         private const float BaseMargin = 24f;
 
-        private static Texture2D _panelTex;
         private GUIStyle _btnStyle;
 
         public static UncoverMapButton Instance { get; private set; }
@@ -61,7 +60,7 @@ namespace Uncover
             float pad = 10f * s;
             float bh = BaseButtonHeight * s;
             var area = new Rect(BaseMargin * s, BaseMargin * s, BaseWidth * s, rows * (bh + 4f * s) + pad * 2f);
-            GUI.DrawTexture(area, PanelTex());
+            GUI.DrawTexture(area, UncoverHud.Solid(new Color(0.08f, 0.08f, 0.12f, 0.86f)));
             _btnStyle.fontSize = Mathf.RoundToInt(15f * s);
 
             GUILayout.BeginArea(new Rect(area.x + pad, area.y + pad, area.width - pad * 2f, area.height - pad * 2f));
@@ -134,17 +133,6 @@ namespace Uncover
         {
             if (_btnStyle == null)
                 _btnStyle = new GUIStyle(GUI.skin.button) { alignment = TextAnchor.MiddleCenter, wordWrap = false };
-        }
-
-        private static Texture2D PanelTex()
-        {
-            if (_panelTex == null)
-            {
-                _panelTex = new Texture2D(1, 1, TextureFormat.RGBA32, false);
-                _panelTex.SetPixel(0, 0, new Color(0.08f, 0.08f, 0.12f, 0.86f));
-                _panelTex.Apply();
-            }
-            return _panelTex;
         }
     }
 }
