@@ -146,10 +146,8 @@ namespace Uncover
 
         private void Finish()
         {
-            float duration = Time.unscaledTime - _startTime;
             Stop();
-            _endElapsed = duration;
-            OnVisitDone?.Invoke(ChunksDone, duration);
+            OnVisitDone?.Invoke(ChunksDone, _endElapsed);
         }
 
         // Runs the walk from the engine's frame loop.
