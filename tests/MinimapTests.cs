@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -37,6 +39,17 @@ namespace Uncover.Tests
     public class MinimapTests : IDisposable
     {
         public void Dispose() => MinimapSettings.ResetDefaults();
+
+        private static readonly ManualResetEventSlim _renderGate = new ManualResetEventSlim(true);
+        private static volatile bool _renderHeld;
+
+        // Holds the minimap worker inside its render while the gate is shut.
+        public static void HoldRender()
+        {
+            if (Thread.CurrentThread.Name != "UncoverMinimap" || _renderGate.IsSet) return;
+            _renderHeld = true;
+            _renderGate.Wait();
+        }
 
         // Job 11: the corner minimap while playing.
         [Fact]
@@ -89,11 +102,17 @@ namespace Uncover.Tests
         public void TextureWorkerRefreshesNearThePlayerAndRecentresOnDriftAndZoom()
         {
             Mini.Start();
+            var harmony = new Harmony("uncover.tests.minimap");
+            harmony.Patch(AccessTools.Method(typeof(MapChunkDatabaseByRegion), "GetMapColors"), prefix: new HarmonyMethod(typeof(MinimapTests), nameof(HoldRender)));
+            _renderGate.Reset();
             MinimapSettings.ViewSpan = MinimapSettings.AbsoluteMaxViewSpan;
-            TestGame.Frames(2);
+            TestGame.FramesUntil(() => _renderHeld, 30);
             MinimapSettings.ViewSpan = 240f;
             // The next world starts while that world's worker renders: only the new worker may go on.
             GameManager gm = TestGame.Start(1024);
+            TestGame.Frames(1);
+            _renderGate.Set();
+            harmony.UnpatchAll("uncover.tests.minimap");
             TestGame.Frames(40);
             int renders = Mini.Renders;
             Mini.Paint(3, 0); // inside the near patch of 11 x 11 chunks
@@ -112,6 +131,7 @@ namespace Uncover.Tests
             TestGame.FramesUntil(() => Mini.Renders == renders + 2);
             MinimapSettings.ViewSpan = 700f;
             TestGame.FramesUntil(() => TestGame.Logged("1px = 2 block(s)"));
+            Assert.False(TestGame.Logged("1px = 16 block(s)")); // the old world's render was dropped
         }
 
         [Fact]
