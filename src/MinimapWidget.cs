@@ -407,7 +407,10 @@ namespace Uncover
             float barY = IsTopPosition ? _rect.yMax + coordsH + 2f * _scale : _rect.y - coordsH - barH - 2f * _scale;
             float barW = Mathf.Max(_rect.width * 1.8f, 320f * _scale);
             Rect barRect = new Rect(_rect.center.x - barW * 0.5f, barY, barW, barH);
-            // Dark drop shadow from the plain text, then the rich text on top.
+            // Dark drop shadow from the plain text, then the rich text on top. The text colours
+            // carry DrawAlpha, so GUI.color stays white here.
+            Color prevColor = GUI.color;
+            GUI.color = Color.white;
             _infoStyle.richText = false;
             _infoStyle.normal.textColor = new Color(0f, 0f, 0f, 0.85f * DrawAlpha);
             // The shadow uses the plain text, because colour tags in the rich text would override
@@ -416,6 +419,7 @@ namespace Uncover
             _infoStyle.richText = true;
             _infoStyle.normal.textColor = new Color(0.95f, 0.97f, 0.92f, DrawAlpha);
             GUI.Label(barRect, rich, _infoStyle);
+            GUI.color = prevColor;
         }
 
         private void DrawPlayerArrow(Rect _rect, bool _round, EntityPlayerLocal _player, Vector2 _playerPos)
