@@ -183,11 +183,11 @@ namespace Uncover
 				Opacity = Mathf.Clamp(dto.opacity, MinOpacity, MaxOpacity);
 				Rotate = dto.rotate;
 				SizeIndex = Mathf.Clamp(dto.sizeIndex, 0, SizePresets.Length - 1);
-				// Any stored value other than 1 falls back to Square.
-				Shape = dto.shape == 1 ? MapShape.Round : MapShape.Square;
-				// The upper bound 3 matches the last MapPosition member and must change if members
-				// are added.
-				Position = (MapPosition)Mathf.Clamp(dto.position, 0, 3);
+				// Any stored value other than Round's falls back to Square.
+				Shape = dto.shape == (int)MapShape.Round ? MapShape.Round : MapShape.Square;
+				// The upper bound is the last MapPosition member and must change if members are
+				// added.
+				Position = (MapPosition)Mathf.Clamp(dto.position, 0, (int)MapPosition.TopRight);
 				HideCompass = dto.hideCompass;
 				InfoNearMap = dto.infoNearMap;
 				// Key codes are cast without checking, so an unknown number is kept as is.

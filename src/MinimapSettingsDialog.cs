@@ -302,18 +302,18 @@ namespace Uncover
             // Out-of-range stored values are clamped for display. Because the clamped value then
             // differs from the stored one, it is written back. For example, a stored 0.1 becomes
             // 0.2 on the first draw.
-            float cur = Mathf.Clamp(MinimapSettings.Opacity, 0.2f, 1f);
+            float cur = Mathf.Clamp(MinimapSettings.Opacity, MinimapSettings.MinOpacity, MinimapSettings.MaxOpacity);
             GUILayout.Label("Opacity", _lbl);
             GUILayout.BeginHorizontal();
-            float slid = Slider("opacity", cur, 0.2f, 1f, 380f);
-            float fromKeyboard = NumberField("opacity", cur, 0.2f, 1f, "0.0", 78f);
+            float slid = Slider("opacity", cur, MinimapSettings.MinOpacity, MinimapSettings.MaxOpacity, 380f);
+            float fromKeyboard = NumberField("opacity", cur, MinimapSettings.MinOpacity, MinimapSettings.MaxOpacity, "0.0", 78f);
             GUILayout.Label(Mathf.RoundToInt(cur * 100f).ToString() + "%", _hint, GUILayout.Width(58f));
             GUILayout.EndHorizontal();
             float next = cur;
             // If the slider and the text field both changed in the same pass, the slider wins.
             if (!Mathf.Approximately(slid, cur)) next = slid;
             else if (!Mathf.Approximately(fromKeyboard, cur)) next = fromKeyboard;
-            next = Mathf.Clamp(next, 0.2f, 1f);
+            next = Mathf.Clamp(next, MinimapSettings.MinOpacity, MinimapSettings.MaxOpacity);
             if (!Mathf.Approximately(next, MinimapSettings.Opacity))
             {
                 MinimapSettings.Opacity = next;
@@ -324,11 +324,11 @@ namespace Uncover
 
         private void CoordsFontSizeRow()
         {
-            int cur = Mathf.Clamp(MinimapSettings.CoordsFontSize, 12, 48);
+            int cur = Mathf.Clamp(MinimapSettings.CoordsFontSize, MinimapSettings.MinCoordsFontSize, MinimapSettings.MaxCoordsFontSize);
             GUILayout.Label("Font size", _lbl);
             GUILayout.BeginHorizontal();
-            float slid = Slider("coordfont", cur, 12f, 48f, 380f);
-            float fromKeyboard = NumberField("coordfont", cur, 12f, 48f, "0", 78f);
+            float slid = Slider("coordfont", cur, MinimapSettings.MinCoordsFontSize, MinimapSettings.MaxCoordsFontSize, 380f);
+            float fromKeyboard = NumberField("coordfont", cur, MinimapSettings.MinCoordsFontSize, MinimapSettings.MaxCoordsFontSize, "0", 78f);
             GUILayout.Label("px", _hint, GUILayout.Width(58f));
             GUILayout.EndHorizontal();
             float next = cur;
@@ -336,7 +336,7 @@ namespace Uncover
             else if (!Mathf.Approximately(fromKeyboard, cur)) next = fromKeyboard;
             // The slider produces fractional values that are rounded here. Dragging to mid-track
             // gives 12 + 0.5 × 36 = 30.
-            int n = Mathf.RoundToInt(Mathf.Clamp(next, 12f, 48f));
+            int n = Mathf.RoundToInt(Mathf.Clamp(next, MinimapSettings.MinCoordsFontSize, MinimapSettings.MaxCoordsFontSize));
             if (n != MinimapSettings.CoordsFontSize)
             {
                 MinimapSettings.CoordsFontSize = n;

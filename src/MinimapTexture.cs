@@ -274,7 +274,12 @@ namespace Uncover
                 if (_jobQueued)
                     return; // a render is already queued
                 // 11 x 11 chunks centred on the player's chunk.
-                _queuedJob = new Job { full = false, cx0 = _pcx - 5, cz0 = _pcz - 5, cw = 11, ch = 11 };
+                _queuedJob = new Job
+                {
+                    full = false,
+                    cx0 = _pcx - NearRefreshChunkRadius, cz0 = _pcz - NearRefreshChunkRadius,
+                    cw = 2 * NearRefreshChunkRadius + 1, ch = 2 * NearRefreshChunkRadius + 1
+                };
                 _jobQueued = true;
                 Monitor.Pulse(_sync);
             }

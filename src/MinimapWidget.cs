@@ -220,9 +220,8 @@ namespace Uncover
             Color32[] srcPixels = _source.Pixels;
             if (srcPixels == null) return;
 
-            // The indexing assumes _source.Pixels is 1024×1024, row-major by Z. This must match
-            // MinimapTexture's layout, or samples land on the wrong texel or out of range.
-            const int S = 1024;
+            // _source.Pixels is WindowSpan × WindowSpan texels, row-major by Z.
+            const int S = MinimapTexture.WindowSpan;
             int originX = _source.OriginX, originZ = _source.OriginZ, bpt = _source.BlocksPerTexel;
             float c = CompositeDim * 0.5f;   // = 112, dead center
             float worldPerOut = _viewSpan / CompositeDim;

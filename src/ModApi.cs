@@ -380,7 +380,7 @@ namespace Uncover
             _hudUp = false;
             // Runs on world shutdown, so the next world starts Idle with the default hint.
             _lastState = UncoverRemoteState.Idle;
-            UncoverHud.PausedHint = "Paused — resume from the map (M)";
+            UncoverHud.PausedHint = UncoverHud.DefaultPausedHint;
         }
 
         private static void EnsureHud(string _title, UncoverRemoteState _state)
@@ -401,7 +401,7 @@ namespace Uncover
                 _hudUp = false;
             }
             // Every hide restores the default hint, so the kit hint lasts only while paused.
-            UncoverHud.PausedHint = "Paused — resume from the map (M)";
+            UncoverHud.PausedHint = UncoverHud.DefaultPausedHint;
         }
 
         // Saves the local player's map database in the background.
