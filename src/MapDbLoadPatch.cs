@@ -41,25 +41,25 @@ namespace Uncover
             lock (__instance.m_regionsLock) {
                 // Starts as every region currently loaded; whatever is still in the set after the
                 // scan is removed as stale.
-                var prefix = new HashSet<Vector2i>(__instance.m_regions.Keys);
+                var staleRegions = new HashSet<Vector2i>(__instance.m_regions.Keys);
                 foreach (SdFileInfo file in new SdDirectoryInfo(rootDirectory).EnumerateFiles()) {
                     if (!__instance.TryGetRegionPosFromFileName(file.Name, ref regionPos))
                         continue;
                     try {
                         // Added before reading, so a region whose file fails to decode is dropped
                         // rather than keeping old data.
-                        prefix.Add(regionPos);
+                        staleRegions.Add(regionPos);
                         var data = ReadRegion(file.FullName, raw);
                         // Stored only after a full decode, so a failure never leaves a half-filled
                         // region.
                         __instance.m_regions[regionPos] = data;
-                        prefix.Remove(regionPos);
+                        staleRegions.Remove(regionPos);
                         loaded++;
                     } catch (Exception ex) {
                         Log.Warning($"[Uncover] Failed to load fog map region ({regionPos.x}, {regionPos.y}) from '{file.FullName}': {ex}");
                     }
                 }
-                foreach (Vector2i stale in prefix)
+                foreach (Vector2i stale in staleRegions)
                     __instance.m_regions.Remove(stale);
             }
             Log.Out($"[Uncover] Fog map database loaded: {loaded} region(s) in {sw.Elapsed.TotalSeconds:0.00}s (off the main thread).");

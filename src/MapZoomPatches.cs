@@ -107,7 +107,7 @@ namespace Uncover
             // 12. With Shift at zoom 10 it is 50.
             float step = InputUtils.ShiftKeyPressed
                 ? 5f * zoom
-                : SwitchZoom * Mathf.Max(1f, zoom / VanillaMaxZoom);
+                : 6f * Mathf.Max(1f, zoom / VanillaMaxZoom);
             // The same bounds are recomputed on every scroll, so a larger world extent takes
             // effect without a restart.
             __instance.targetZoomScale =
@@ -189,7 +189,7 @@ namespace Uncover
         /// local player's map chunk database.</summary>
         private sealed class Overview
         {
-            const int MaxTexBlocksPerAxis = 2048;
+            const int MaxTexPxPerAxis = 2048;
             const int MarginPx = 128;
             const float BuildCooldownSeconds = 2f;
             const float RevealRefreshSeconds = 3f;
@@ -254,7 +254,7 @@ namespace Uncover
                 // Capped at 16 so each chunk maps to a whole number of pixels (16 / blocksPerPx).
                 // Past 16 * 2,048 blocks the region exceeds 2,048 px. For an 8,192-block span the
                 // value goes 1, 2, 4 and stops at 4, because 8192 / 4 = 2048 is not above the cap.
-                while (blocksPerPx < 16 && bigSpan / blocksPerPx > MaxTexBlocksPerAxis)
+                while (blocksPerPx < 16 && bigSpan / blocksPerPx > MaxTexPxPerAxis)
                     blocksPerPx *= 2;
 
                 regionW = spanX / blocksPerPx;
@@ -360,13 +360,13 @@ namespace Uncover
                 _area.mapMiddlePosPixel = middle;
                 // In the 8,192-block example this is 2304 * 4 = 9,216 blocks, so at zoom 10
                 // mapScale ≈ 3360 / 9216 ≈ 0.365.
-                float span01 = (float)texSize * blocksPerPx; // blocks covered by the texture
-                _area.mapScale = span / span01;
+                float textureSpan = (float)texSize * blocksPerPx; // blocks covered by the texture
+                _area.mapScale = span / textureSpan;
                 // Offset of the view's low corner in 0..1 texture space, measured from the texture
                 // origin (which includes the margin).
                 _area.mapPos = new Vector2(
-                    (middle.x - span * 0.5f - originX) / span01,
-                    (middle.y - span * 0.5f - originZ) / span01
+                    (middle.x - span * 0.5f - originX) / textureSpan,
+                    (middle.y - span * 0.5f - originZ) / textureSpan
                 );
 
                 const int viewSize = 2048;

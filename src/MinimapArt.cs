@@ -147,20 +147,20 @@ namespace Uncover
             // Assumes _b is at least as long as _a. Overwrites _a in place.
             for (int i = 0; i < _a.Length; i++)
             {
-                float aa = _b[i].a / 255f;
+                float alphaB = _b[i].a / 255f;
                 // A fully opaque layer stays opaque, for example 0.4 + 1 * 0.6 = 1.
-                float ab = aa + (_a[i].a / 255f) * (1f - aa);
+                float alphaOut = alphaB + (_a[i].a / 255f) * (1f - alphaB);
                 // Avoids a divide by zero where both layers are fully transparent.
-                if (ab <= 0f)
+                if (alphaOut <= 0f)
                 {
                     _a[i] = new Color32(0, 0, 0, 0);
                     continue;
                 }
                 _a[i] = new Color32(
-                    (byte)((_b[i].r * aa + _a[i].r * (_a[i].a / 255f) * (1f - aa)) / ab),
-                    (byte)((_b[i].g * aa + _a[i].g * (_a[i].a / 255f) * (1f - aa)) / ab),
-                    (byte)((_b[i].b * aa + _a[i].b * (_a[i].a / 255f) * (1f - aa)) / ab),
-                    (byte)(ab * 255f)
+                    (byte)((_b[i].r * alphaB + _a[i].r * (_a[i].a / 255f) * (1f - alphaB)) / alphaOut),
+                    (byte)((_b[i].g * alphaB + _a[i].g * (_a[i].a / 255f) * (1f - alphaB)) / alphaOut),
+                    (byte)((_b[i].b * alphaB + _a[i].b * (_a[i].a / 255f) * (1f - alphaB)) / alphaOut),
+                    (byte)(alphaOut * 255f)
                 );
             }
             return _a;

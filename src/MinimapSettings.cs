@@ -5,7 +5,7 @@ namespace Uncover
 {
 	/// <summary>
 	/// Player preferences for the minimap, shared by the configuration window and by
-	/// <see cref="MinimapManager"/>. Persisted as a JSON file in the game's user data folder.
+	/// <see cref="MinimapWidget"/>. Persisted as a JSON file in the game's user data folder.
 	/// </summary>
 	public static class MinimapSettings
 	{

@@ -129,18 +129,18 @@ namespace Uncover
             }
             if (!_open) return;
 
-            LocalPlayerUI plv = LocalPlayerUI.GetUIForPrimaryPlayer();
-            EntityPlayerLocal dead = plv != null ? plv.entityPlayer : null;
+            LocalPlayerUI playerUi = LocalPlayerUI.GetUIForPrimaryPlayer();
+            EntityPlayerLocal player = playerUi != null ? playerUi.entityPlayer : null;
             // The panel closes if there is no local player or the player is dead. Closing saves
             // the settings and schedules the input unlock.
-            if (dead == null || dead.IsDead()) { _Close(); return; }
+            if (player == null || player.IsDead()) { _Close(); return; }
 
-            try { dead.SetControllable(false); } catch { }
+            try { player.SetControllable(false); } catch { }
             Cursor.visible = true;
             Cursor.lockState = CursorLockMode.None;
             // The freeze, cursor and input lock are reapplied every frame, so they hold for as
             // long as the panel is open and not only from the moment it opened.
-            if (plv.windowManager != null) plv.windowManager.IsInputLocked = true;
+            if (playerUi.windowManager != null) playerUi.windowManager.IsInputLocked = true;
 
             if (_capture != Capture.None)
             {

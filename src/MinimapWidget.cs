@@ -138,7 +138,7 @@ namespace Uncover
                 return new Vector2(p.x, p.z);
 
             float halfView = MinimapSettings.ViewSpan * 0.5f;
-            float marginX = halfView;
+            float halfExtent = halfView;
             if (MinimapSettings.Shape != MinimapSettings.MapShape.Round)
             {
                 float theta = (MinimapSettings.Rotate && _player.playerCamera != null)
@@ -148,12 +148,12 @@ namespace Uncover
                 // the extent is halfView × (|cos θ| + |sin θ|). At 45° with ViewSpan 200 that is
                 // 100 × 1.414 ≈ 141 blocks, so the clamp keeps the turned corners inside the
                 // world.
-                marginX = halfView * (Mathf.Abs(Mathf.Cos(theta)) + Mathf.Abs(Mathf.Sin(theta)));
+                halfExtent = halfView * (Mathf.Abs(Mathf.Cos(theta)) + Mathf.Abs(Mathf.Sin(theta)));
             }
 
             return new Vector2(
-                ClampAxis(p.x, min.x, max.x, marginX),
-                ClampAxis(p.z, min.z, max.z, marginX));
+                ClampAxis(p.x, min.x, max.x, halfExtent),
+                ClampAxis(p.z, min.z, max.z, halfExtent));
         }
 
         private static float ClampAxis(float _p, float _min, float _max, float _halfExt)
@@ -268,13 +268,13 @@ namespace Uncover
                     // Converts world position to a source texel through the texture's origin and
                     // blocks-per-texel, rounding to the nearest texel. For example, world X 500,
                     // origin 0 and 2 blocks per texel give texel 250.
-                    int blockX = Mathf.RoundToInt((_centerX + worldX - originX) / bpt);
-                    int blockZ = Mathf.RoundToInt((_centerZ + worldZ - originZ) / bpt);
+                    int texelX = Mathf.RoundToInt((_centerX + worldX - originX) / bpt);
+                    int texelZ = Mathf.RoundToInt((_centerZ + worldZ - originZ) / bpt);
 
                     Color32 picked = darkFill;
-                    if (blockX >= 0 && blockX < S && blockZ >= 0 && blockZ < S)
+                    if (texelX >= 0 && texelX < S && texelZ >= 0 && texelZ < S)
                     {
-                        Color32 src = srcPixels[blockZ * S + blockX];
+                        Color32 src = srcPixels[texelZ * S + texelX];
                         // Any texel with non-zero alpha is drawn fully opaque. Zero-alpha texels,
                         // like positions outside the 1024 square, keep the dark fill.
                         if (src.a > 0) picked = new Color32(src.r, src.g, src.b, 255);
@@ -637,7 +637,7 @@ namespace Uncover
                 _cardinalStyle = new GUIStyle(GUI.skin.label)
                     { alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Bold, wordWrap = false };
             // Font size follows the screen scale.
-            _cardinalStyle.fontSize = Mathf.RoundToInt(BaseBottomMargin * _scale);
+            _cardinalStyle.fontSize = Mathf.RoundToInt(15f * _scale);
         }
 
         private Vector2 WorldToWidget(Rect _rect, float _worldX, float _worldZ, float _rad)

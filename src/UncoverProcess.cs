@@ -268,8 +268,8 @@ namespace Uncover
             // Rate uses only chunks done in this session, since _elapsed covers this session
             // alone. For example, resuming at 10,000 of 40,000 and doing 2,000 in 100 s gives 0.05
             // s x 28,000 = 1,400 s left.
-            int __doneThisRun = _done - _visitor.InitialChunksDone;
-            float _eta = __doneThisRun > 0 ? (_total - _done) * (_elapsed / __doneThisRun) : -1f;
+            int _doneThisRun = _done - _visitor.InitialChunksDone;
+            float _eta = _doneThisRun > 0 ? (_total - _done) * (_elapsed / _doneThisRun) : -1f;
             UncoverHud.SetProgress(_done, _total, _eta);
         }
 
@@ -279,8 +279,8 @@ namespace Uncover
             if (_total <= 0 || _done % 200 != 0)
                 return;
 
-            int __doneThisRun = _done - _visitor.InitialChunksDone;
-            float _eta = __doneThisRun > 0 ? (_total - _done) * (_elapsed / __doneThisRun) : -1f;
+            int _doneThisRun = _done - _visitor.InitialChunksDone;
+            float _eta = _doneThisRun > 0 ? (_total - _done) * (_elapsed / _doneThisRun) : -1f;
             Log.Out("[Uncover] Uncovering map: {0}% ({1}/{2} chunks, ~{3:0}s left)",
                 Percent(_done, _total), _done, _total, _eta);
         }
