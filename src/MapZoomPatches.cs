@@ -360,7 +360,7 @@ namespace Uncover
                 _area.mapMiddlePosPixel = middle;
                 // In the 8,192-block example this is 2304 * 4 = 9,216 blocks, so at zoom 10
                 // mapScale ≈ 3360 / 9216 ≈ 0.365.
-                float textureSpan = (float)texSize * blocksPerPx; // blocks covered by the texture
+                float textureSpan = texSize * blocksPerPx; // blocks covered by the texture
                 _area.mapScale = span / textureSpan;
                 // Offset of the view's low corner in 0..1 texture space, measured from the texture
                 // origin (which includes the margin).

@@ -46,10 +46,8 @@ namespace Uncover
 		{
 			float max = AbsoluteMaxViewSpan;
 			World world = GameManager.Instance != null ? GameManager.Instance.World : null;
-			Vector3i worldMin = default, worldMax = default;
-			if (world != null && world.GetWorldExtent(out worldMin, out worldMax))
+			if (world != null && world.GetWorldExtent(out Vector3i worldMin, out Vector3i worldMax))
 			{
-				// A 5% margin beyond the world's extent.
 				float worldSpan = Mathf.Max(worldMax.x - worldMin.x, worldMax.z - worldMin.z);
 				// A 5% margin past the world's extent, so the whole world fits with a little
 				// border. Example: an 8192 m extent gives 8601.6, below the 10000 ceiling.
@@ -66,7 +64,7 @@ namespace Uncover
 		/// <summary>Pixel width/height for the current <see cref="SizeIndex"/>, clamped to a valid preset.</summary>
 		public static int SizePixels => SizePresets[Mathf.Clamp(SizeIndex, 0, SizePresets.Length - 1)];
 		public static bool Rotate = false;
-		public static MinimapSettings.MapShape Shape = MinimapSettings.MapShape.Square;
+		public static MapShape Shape = MapShape.Square;
 		public static MapPosition Position = MapPosition.BottomRight;
 		/// <summary>
 		/// Hide the minimap's cardinal-direction compass.

@@ -537,11 +537,10 @@ namespace Uncover
 
         private float ParseCommit(string text, float fallback, float min, float max)
         {
-            float parsed;
             // A comma is accepted as the decimal separator, so "0,75" parses as 0.75. Empty or
             // unparsable text keeps the fallback and schedules no save. Any parsed value schedules
             // a save, even if it is unchanged.
-            if (!float.TryParse((text ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
+            if (!float.TryParse((text ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed))
                 return fallback;
             _pendingSave = true;
             return Mathf.Clamp(parsed, min, max);
@@ -576,8 +575,7 @@ namespace Uncover
             // appear more than once. The list is built once and cached.
             HashSet<int> seen = new HashSet<int>();
             List<KeyCode> keys = new List<KeyCode>();
-            Array all = Enum.GetValues(typeof(KeyCode));
-            foreach (KeyCode kc in all)
+            foreach (KeyCode kc in Enum.GetValues(typeof(KeyCode)))
             {
                 // Mouse and joystick codes are left out, so clicking the panel's own buttons
                 // cannot be captured as a zoom key.

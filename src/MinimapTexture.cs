@@ -103,8 +103,7 @@ namespace Uncover
 
         private void CaptureWorldExtent(World _world)
         {
-            Vector3i min = default(Vector3i), max = default(Vector3i);
-            if (_world != null && _world.GetWorldExtent(out min, out max))
+            if (_world != null && _world.GetWorldExtent(out Vector3i min, out Vector3i max))
             {
                 _worldCX0 = World.toChunkXZ(min.x);
                 _worldCZ0 = World.toChunkXZ(min.z);
@@ -337,9 +336,7 @@ namespace Uncover
             long start = Stopwatch.GetTimestamp();
             int span = ChunkSpan * _job.bpt; // chunks per window side
             // The origin is chunk-aligned, so this chunk lands exactly on texel 0.
-            int cxAlignedLo = World.toChunkXZ(_job.originX);
-            int czAlignedLo = World.toChunkXZ(_job.originZ);
-            int cx0 = cxAlignedLo, cz0 = czAlignedLo;
+            int cx0 = World.toChunkXZ(_job.originX), cz0 = World.toChunkXZ(_job.originZ);
             // Inclusive bounds. Example: at 2 blocks/px the window spans 128 chunks, cx0 to cx0 +
             // 127.
             int cx1 = cx0 + span - 1, cz1 = cz0 + span - 1;

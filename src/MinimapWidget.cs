@@ -133,8 +133,7 @@ namespace Uncover
         {
             Vector3 p = _player.GetPosition();
             World w = GameManager.Instance != null ? GameManager.Instance.World : null;
-            Vector3i min = default, max = default;
-            if (w == null || !w.GetWorldExtent(out min, out max))
+            if (w == null || !w.GetWorldExtent(out Vector3i min, out Vector3i max))
                 return new Vector2(p.x, p.z);
 
             float halfView = MinimapSettings.ViewSpan * 0.5f;

@@ -194,7 +194,7 @@ namespace Uncover
                 }
             }
             // Normal frame: drop what it accumulated so a report covers only the stalled frame.
-            foreach (StallProbe.Acc acc in All)
+            foreach (Acc acc in All)
             {
                 acc.ticks = 0L;
                 acc.calls = 0;
@@ -208,7 +208,7 @@ namespace Uncover
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder("inside timed methods: ");
             bool any = false;
-            foreach (StallProbe.Acc acc in All)
+            foreach (Acc acc in All)
             {
                 double innerSeconds = acc.ticks / (double)Stopwatch.Frequency;
                 // Methods under 5 ms are left out. A listed entry reads like

@@ -96,7 +96,7 @@ namespace Uncover
         {
             if (_world == null)
                 return;
-            Uncover.UncoverClient.ApplyStatus(_state, _done, _total, _eta, _checkpoint, _message);
+            UncoverClient.ApplyStatus(_state, _done, _total, _eta, _checkpoint, _message);
         }
     }
 }

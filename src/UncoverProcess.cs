@@ -197,7 +197,7 @@ namespace Uncover
         /// <summary>True when the data cap is on and this world's area at 20 KiB/chunk won't fit.</summary>
         public static bool SaveLimitBlocksRun(out long _limitBytes, out long _neededBytes)
         {
-            _limitBytes = Uncover.SaveDataLimit.GetLimitFromPref();
+            _limitBytes = SaveDataLimit.GetLimitFromPref();
             _neededBytes = 0;
 
             World _world = GameManager.Instance != null ? GameManager.Instance.World : null;
@@ -216,7 +216,7 @@ namespace Uncover
         public static void DisableSaveDataLimit()
         {
             // Negative means no cap, which is the case SaveLimitBlocksRun lets through.
-            Uncover.SaveDataLimit.SetLimitToPref(-1);
+            SaveDataLimit.SetLimitToPref(-1);
             Log.Out("[Uncover] Save Data Limit disabled (it was blocking a full map reveal).");
         }
 
@@ -367,7 +367,7 @@ namespace Uncover
                 return 0;
             // For example, 333 of 1,000 gives 33%, and 995 of 1,000 rounds to 100% before the run
             // ends.
-            return Mathf.RoundToInt(100.0f * ((float)_done / (float)_total));
+            return Mathf.RoundToInt(100.0f * ((float)_done / _total));
         }
     }
 }
