@@ -101,9 +101,9 @@ namespace Uncover
         /// Called by patches that learn of newly-revealed map data.
         public static void MarkDirty() { _dirtyStamp++; }
 
-        private void CaptureWorldExtent(World _world)
+        private void CaptureWorldExtent(World _liveWorld)
         {
-            if (_world != null && _world.GetWorldExtent(out Vector3i min, out Vector3i max))
+            if (_liveWorld != null && _liveWorld.GetWorldExtent(out Vector3i min, out Vector3i max))
             {
                 _worldCX0 = World.toChunkXZ(min.x);
                 _worldCZ0 = World.toChunkXZ(min.z);
