@@ -105,14 +105,22 @@ namespace Uncover.Tests
             var harmony = new Harmony("uncover.tests.minimap");
             harmony.Patch(AccessTools.Method(typeof(MapChunkDatabaseByRegion), "GetMapColors"), prefix: new HarmonyMethod(typeof(MinimapTests), nameof(HoldRender)));
             _renderGate.Reset();
-            MinimapSettings.ViewSpan = MinimapSettings.AbsoluteMaxViewSpan;
-            TestGame.FramesUntil(() => _renderHeld, 30);
-            MinimapSettings.ViewSpan = 240f;
-            // The next world starts while that world's worker renders: only the new worker may go on.
-            GameManager gm = TestGame.Start(1024);
-            TestGame.Frames(1);
-            _renderGate.Set();
-            harmony.UnpatchAll("uncover.tests.minimap");
+            GameManager gm;
+            try
+            {
+                MinimapSettings.ViewSpan = MinimapSettings.AbsoluteMaxViewSpan;
+                TestGame.FramesUntil(() => _renderHeld, 30);
+                MinimapSettings.ViewSpan = 240f;
+                // The next world starts while that world's worker renders: only the new worker may go on.
+                gm = TestGame.Start(1024);
+                TestGame.Frames(1);
+            }
+            finally
+            {
+                // Released even when the hold is never reached, so no later test's worker waits on it.
+                _renderGate.Set();
+                harmony.UnpatchAll("uncover.tests.minimap");
+            }
             TestGame.Frames(40);
             int renders = Mini.Renders;
             Mini.Paint(3, 0); // inside the near patch of 11 x 11 chunks
